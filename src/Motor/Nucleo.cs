@@ -132,7 +132,7 @@ namespace GestorAvisos.Motor
         /// <summary>
         /// la salida de audio real, o simulada si no hay Windows o si se pide (pruebas sin tarjeta)
         /// </summary>
-        private static ISalidaAudio CrearSalida()
+        internal static ISalidaAudio CrearSalida()
         {
             // GESTORAVISOS_AUDIO=simulado forces the silent output even on Windows; a failure
             // building the WASAPI output also falls back to it.

@@ -31,7 +31,7 @@ namespace GestorAvisos.Motor
             {
                 Registro.Consola = true;
                 // Lists the output devices, marking the default one with an asterisk.
-                using (var audio = new SalidaWasapi())
+                using (var audio = Nucleo.CrearSalida())
                     foreach (var d in audio.Dispositivos())
                         Console.WriteLine((d.PorDefecto ? "* " : "  ") + d.Nombre + "  [" + d.Estado + "]  " + d.Id);
                 return 0;
