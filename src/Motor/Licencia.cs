@@ -170,7 +170,8 @@ namespace GestorAvisos.Motor
 
         // -------------------------------------------------------------- servidor (HTTPS)
 
-        const string Api = "https://licencias.galbelor.example/api/v1/";
+        // GESTORAVISOS_LICENCIAS points the engine at another licence server (a stand-in on this machine).
+        static string Api { get { string v = Environment.GetEnvironmentVariable("GESTORAVISOS_LICENCIAS"); return string.IsNullOrEmpty(v) ? "https://licencias.galbelor.example/api/v1/" : v; } }
 
         // Respuesta cruda del emisor. Red=true → no se ha podido hablar con él
         // (sin conexión, fallo de TLS o error del servidor); es distinto de un «no» con datos dentro.
