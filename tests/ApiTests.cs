@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -26,7 +27,7 @@ public class ApiTests
         return d;
     }
 
-    static System.Collections.Generic.IEnumerable<dynamic> Filas(string consulta = "") => Motor.Lista((object)Motor.Json("GET", "/api/historial" + consulta)["lineas"]);
+    static IEnumerable<dynamic> Filas(string consulta = "") => Motor.Lista((object)Motor.Json("GET", "/api/historial" + consulta)["lineas"]);
 
     /// <summary>Plays the test sound and waits until the history records it as played.</summary>
     static void ProbarSonido()

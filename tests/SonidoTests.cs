@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GestorAvisos.Motor;
@@ -66,7 +67,7 @@ public class SonidoTests
 
     static float[] Leer(ISampleProvider s)
     {
-        var todo = new System.Collections.Generic.List<float>();
+        var todo = new List<float>();
         var b = new float[1000];
         int n;
         while ((n = s.Read(b, 0, b.Length)) > 0) todo.AddRange(b.Take(n));
