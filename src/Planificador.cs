@@ -119,7 +119,7 @@ namespace GestorAvisos
                     Hora = e.Hora,
                     HoraFin = e.HoraFin ?? "",
                     Origen = par.Value == "" ? "semanal"
-                           : (sustituir != null && par.Value.Contains(sustituir.Id)) ? "especial" : "extra",
+                           : (sustituir != null && par.Value == "x:" + sustituir.Id + "/") ? "especial" : "extra",
                     Repeticiones = Math.Max(1, e.Repeticiones),
                     IntervaloSeg = Math.Max(0, e.IntervaloSeg),
                     Orden = e.Orden,

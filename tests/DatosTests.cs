@@ -47,6 +47,7 @@ public class DatosTests
             a.Cargar();
             a.Cambiar(d => { d.Audios.Add(new Audio { Id = "x", Nombre = "Perdido.mp3", Archivo = "perdido.mp3" }); return 0; });
             Assert.Equal(1, Biblioteca.Revisar(a));
+            Assert.Equal(1, Biblioteca.Revisar(a));
             var datos = a.Instantanea();
             Assert.Equal("danado", datos.Audios.Single().Estado);
             var e = new Evento { Nombre = "Entrada", Hora = "09:00", Dias = Dias.Todos, AudioId = "x" };

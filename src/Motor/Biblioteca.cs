@@ -92,6 +92,7 @@ namespace GestorAvisos.Motor {
 
       Dictionary<string, KeyValuePair<string, string>> cambios =
         new Dictionary<string, KeyValuePair<string, string>>();
+      int danados = 0;
       foreach (Audio a in d.Audios) {
         string dir = System.IO.Path.Combine(Rutas.Audios, a.Archivo ?? "");
         string estado = "ok", motivo = "";
@@ -104,6 +105,7 @@ namespace GestorAvisos.Motor {
             try { Sonido.AnalizadorMp3.DuracionMs(dir); } catch (Exception ex) { estado = "danado"; motivo = ex.Message; }
           }
         }
+        if (estado != "ok") danados++;
         if (estado == a.Estado && motivo == (a.Motivo ?? "")) continue;
         cambios[a.Id] = new KeyValuePair<string, string>(estado, motivo);
       }
@@ -118,7 +120,7 @@ namespace GestorAvisos.Motor {
       }
       foreach (KeyValuePair<string, KeyValuePair<string, string>> c in cambios)
         if (c.Value.Key != "ok") Registro.Aviso("Audio dañado (" + c.Key + "): " + c.Value.Value);
-      return System.Linq.Enumerable.Count(cambios, delegate(KeyValuePair<string, KeyValuePair<string, string>> x) { return x.Value.Key != "ok"; });
+      return danados;
     }
 
     /// <summary>Renombra los ficheros cuya extensión no coincide con su

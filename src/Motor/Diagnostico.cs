@@ -23,13 +23,16 @@ namespace GestorAvisos.Motor {
           string carpeta = System.IO.Path.GetDirectoryName(wav);
           string baseN = System.IO.Path.GetFileNameWithoutExtension(wav);
           string ruta = System.IO.Path.Combine(carpeta, baseN + "-" + (n++) + ".wav");
-          WaveFileWriter w = new WaveFileWriter(ruta, c.WaveFormat);
+          WaveFileWriter w;
+          try { w = new WaveFileWriter(ruta, c.WaveFormat); } catch { c.Dispose(); throw; }
           c.DataAvailable += (s, e) => { lock (w) { w.Write(e.Buffer, 0, e.BytesRecorded); } };
           info.Add(ruta + " = " + d.FriendlyName + " | " + (c.WaveFormat == null ? "" : c.WaveFormat.ToString()));
           todas.Add(Tuple.Create(c, w));
         } catch (Exception ex) { info.Add("No se puede grabar " + d.FriendlyName + ": " + ex.Message); }
       }
-      foreach (Tuple<WasapiLoopbackCapture, WaveFileWriter> t in todas) t.Item1.StartRecording();
+      foreach (Tuple<WasapiLoopbackCapture, WaveFileWriter> t in todas) {
+        try { t.Item1.StartRecording(); } catch (Exception ex) { info.Add("No se puede grabar " + t.Item2.Filename + ": " + ex.Message); }
+      }
       Thread.Sleep(seg * 1000);
       foreach (Tuple<WasapiLoopbackCapture, WaveFileWriter> t in todas) {
         try { t.Item1.StopRecording(); } catch { }
@@ -39,6 +42,7 @@ namespace GestorAvisos.Motor {
         lock (t.Item2) { t.Item2.Dispose(); }
         t.Item1.Dispose();
       }
+      en.Dispose();
       return info;
     }
   }

@@ -369,7 +369,7 @@ public class Ejecutor
                 Nombre = prueba ? "Prueba de sonido" : "Emitido a mano",
                 PrevistaUtc = Historial.Iso(ahoraUtc), Audio = nombre,
                 EsPrueba = prueba, EsManual = !prueba,
-                Repeticiones = Math.Max(1, reps), Resultado = "EnCola",
+                Repeticiones = Math.Max(1, Math.Min(20, reps)), Resultado = "EnCola",
             };
             fila.Clave = fila.Id;
             historial.Reclamar(fila);

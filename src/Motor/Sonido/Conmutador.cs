@@ -25,6 +25,8 @@ namespace GestorAvisos.Motor.Sonido
 
         public ISampleProvider Musica;
         public ISampleProvider Aviso;
+        /// <summary>Por qué dejó de leerse la música o el aviso, si falló al decodificarlo.</summary>
+        public string ErrorMusica, ErrorAviso;
         public volatile bool AvisoAcabado;
         public bool MusicaParando;
         public bool AvisoParando;
@@ -45,8 +47,8 @@ namespace GestorAvisos.Motor.Sonido
             WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(frecuencia, canales);
         }
 
-        public void PonerMusica(ISampleProvider m) { Musica = m; MusicaParando = false; gMusica = 0f; }
-        public void PonerAviso(ISampleProvider a) { Aviso = a; AvisoParando = false; AvisoAcabado = false; gAviso = 1f; }
+        public void PonerMusica(ISampleProvider m) { Musica = m; MusicaParando = false; gMusica = 0f; ErrorMusica = null; }
+        public void PonerAviso(ISampleProvider a) { Aviso = a; AvisoParando = false; AvisoAcabado = false; gAviso = 1f; ErrorAviso = null; }
         public bool HayMusica { get { return Musica != null; } }
 
         private float Paso(float segundos) { return 1f / Math.Max(1f, segundos * frecuencia); }
@@ -69,7 +71,7 @@ namespace GestorAvisos.Motor.Sonido
                     if (!apagar || gMusica > 0f)
                     {
                         int n = 0;
-                        try { n = Musica.Read(tmp, 0, count); } catch { n = 0; }
+                        try { n = Musica.Read(tmp, 0, count); } catch (Exception ex) { n = 0; Musica = null; ErrorMusica = "No se puede leer la música (" + ex.Message + ")."; }
                         for (int f = 0; f < frames; f++)
                         {
                             if (gMusica < objetivo) gMusica = Math.Min(objetivo, gMusica + paso);
@@ -87,7 +89,7 @@ namespace GestorAvisos.Motor.Sonido
                 if (Aviso != null && (Musica == null || gMusica <= 0f))
                 {
                     int n = 0;
-                    try { n = Aviso.Read(tmp, 0, count); } catch { n = 0; }
+                    try { n = Aviso.Read(tmp, 0, count); } catch (Exception ex) { n = 0; ErrorAviso = "No se puede leer el aviso (" + ex.Message + ")."; }
                     float paso = Paso(FundidoSalidaAviso);
                     for (int f = 0; f < frames; f++)
                     {

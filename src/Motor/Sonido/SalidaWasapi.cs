@@ -158,8 +158,8 @@ namespace GestorAvisos.Motor.Sonido
                 var mUsar = Formato.Adaptar(m, mezcla.WaveFormat.SampleRate, mezcla.WaveFormat.Channels);
                 lock (mezcla.Cerrojo)
                 {
-                    // La música que seguía sonando se libera: la nueva la sustituye.
-                    if (musica != null && mezcla.Musica != null && !mezcla.MusicaParando) musica.Dispose();
+                    // La música anterior se libera, siga sonando o no: la nueva la sustituye.
+                    if (musica != null) musica.Dispose();
                     musica = m;
                     mezcla.PonerMusica(mUsar);
                 }
@@ -186,8 +186,8 @@ namespace GestorAvisos.Motor.Sonido
             }
         }
 
-        public bool MusicaSonando { get { lock (c) return musica != null && errorMusica == null; } }
-        public string ErrorMusica { get { lock (c) return errorMusica; } }
+        public bool MusicaSonando { get { lock (c) return musica != null && ErrorMusica == null; } }
+        public string ErrorMusica { get { lock (c) return errorMusica ?? (musica != null && mezcla != null ? mezcla.ErrorMusica : null); } }
 
         public void IniciarAviso(string archivo, int reps, int intervaloSeg, Dispositivo d)
         {
@@ -231,7 +231,7 @@ namespace GestorAvisos.Motor.Sonido
                 lock (c)
                 {
                     if (estadoAviso == EstadoAviso.Sonando && mezcla != null && mezcla.AvisoAcabado)
-                    { estadoAviso = EstadoAviso.Terminado; if (aviso != null) { aviso.Dispose(); aviso = null; } }
+                    { estadoAviso = mezcla.ErrorAviso == null ? EstadoAviso.Terminado : EstadoAviso.Fallido; errorAviso = mezcla.ErrorAviso; if (aviso != null) { aviso.Dispose(); aviso = null; } }
                     if (estadoAviso == EstadoAviso.Sonando)
                     {
                         // Si la salida se ha parado mientras hay aviso, se da por perdido en vez de
@@ -273,7 +273,7 @@ namespace GestorAvisos.Motor.Sonido
 
         public void Dispose()
         {
-            lock (c) Cerrar();
+            lock (c) { Cerrar(); if (musica != null) musica.Dispose(); if (aviso != null) aviso.Dispose(); }
             try { enumerador.UnregisterEndpointNotificationCallback(this); } catch { }
             try { enumerador.Dispose(); } catch { }
         }
