@@ -19,10 +19,10 @@ namespace GestorAvisos
 
         public static string DiasTexto(int dias)
         {
-            dias &= 127;
-            if (dias == 127) return "Todos los días";
-            if (dias == 31) return "De lunes a viernes";
-            if (dias == 96) return "Los fines de semana";
+            dias &= Dias.Todos;
+            if (dias == Dias.Todos) return "Todos los días";
+            if (dias == Dias.LunesAViernes) return "De lunes a viernes";
+            if (dias == Dias.FinDeSemana) return "Los fines de semana";
             if (dias == 0) return "Ningún día";
             var sel = new List<string>();
             for (int i = 0; i < 7; i++) if ((dias & (1 << i)) != 0) sel.Add(Nombres[i]);

@@ -15,7 +15,7 @@ namespace GestorAvisos
             if (e.Tipo != "aviso" && e.Tipo != "franja")
                 o.Add(new Observacion("error", "Elige si es un aviso a una hora o música durante una franja."));
             // En una excepción no hacen falta los días: se aplican esa sola vez.
-            if (!enExcepcion && (e.Dias & 127) == 0)
+            if (!enExcepcion && (e.Dias & Dias.Todos) == 0)
                 o.Add(new Observacion("error", "Marca al menos un día de la semana."));
 
             TimeSpan h;
@@ -98,7 +98,7 @@ namespace GestorAvisos
             foreach (var e in otros)
             {
                 if (e.Id == cand.Id || !e.Activo) continue;
-                if ((mismoDia ? 127 : (e.Dias & cand.Dias)) == 0) continue;
+                if ((mismoDia ? Dias.Todos : (e.Dias & cand.Dias)) == 0) continue;
                 Tramo to = TramoDe(e, d);
                 if (to == null) continue;
                 bool se = tc.Ini < to.Fin && to.Ini < tc.Fin;

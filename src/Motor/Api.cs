@@ -124,7 +124,7 @@ public class Api {
         string metodo = c.Request.HttpMethod;
         try {
             if (!ruta.StartsWith("/api/")) { Estatico(c, ruta); return; }
-            if (ruta == "/api/ping") { Responder(c, new { ok = true, version = "1.0.5" }); return; }
+            if (ruta == "/api/ping") { Responder(c, new { ok = true, version = AppInfo.Version }); return; }
             if (!Autorizado(c)) { Error(c, 401, "Abre el programa desde el icono «Gestor de Avisos»."); return; }
             Enrutar(c, metodo, ruta);
         } catch (InvalidDataException e) {
@@ -293,7 +293,7 @@ public class Api {
         int pendientes = hoy.Ocurrencias.Count(o => o.InicioUtc > ahora);
         return new {
             hora = Iso(ahora), horaLocal = local.ToString("HH:mm:ss"), fechaLocal = Textos.FechaLarga(local), zona = d.Ajustes.ZonaHoraria,
-            motor = new { vivo = (DateTime.UtcNow - ejecutor.UltimoPasoUtc).TotalSeconds < 5, version = "1.0.5", arranque = Iso(ejecutor.ArranqueUtc), equipo = Environment.MachineName, reloj = false },
+            motor = new { vivo = (DateTime.UtcNow - ejecutor.UltimoPasoUtc).TotalSeconds < 5, version = AppInfo.Version, arranque = Iso(ejecutor.ArranqueUtc), equipo = Environment.MachineName, reloj = false },
             dia = new { modo = hoy.Modo, mensaje = hoy.Mensaje, excepcion = hoy.ExcepcionNombre, eventos = hoy.Ocurrencias.Count, pendientes },
             siguiente, cuando,
             ultima, ahora = ejecutor.Estado(), dispositivo = new { listo = disp != null, nombre = disp == null ? d.Ajustes.DispositivoNombre : disp.Nombre, emulado, error = err ?? ejecutor.UltimoErrorSalida, configurado = d.Ajustes.DispositivoNombre },
@@ -407,7 +407,7 @@ public class Api {
             foreach (object o in (ArrayList)e) {
                 Evento ev = EventoDe((Dictionary<string, object>)o);
                 if (string.IsNullOrEmpty(ev.Id)) ev.Id = Guid.NewGuid().ToString("N").Substring(0, 10);
-                ev.Orden = orden++; ev.Dias = 127;     // una excepción concreta se da todos los días
+                ev.Orden = orden++; ev.Dias = Dias.Todos;     // una excepción concreta se da todos los días
                 x.Eventos.Add(ev);
             }
         }

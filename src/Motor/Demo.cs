@@ -51,11 +51,11 @@ public static class Demo
             void Ev(Evento e) { e.Orden = ++orden; e.VigenteDesdeUtc = desde; d.Eventos.Add(e); }
 
             // --- Horario habitual lectivo (L-V): 09:00 entrada, 11:30 recreo, 08:45–09:00 música.
-            Ev(new Evento { Id = "demo-musica", Tipo = "franja", Nombre = "Música de entrada", Dias = 31,
+            Ev(new Evento { Id = "demo-musica", Tipo = "franja", Nombre = "Música de entrada", Dias = Dias.LunesAViernes,
                 Hora = "08:45", HoraFin = "09:00", AudioId = ids[2] });
-            Ev(new Evento { Id = "demo-entrada", Tipo = "aviso", Nombre = "Entrada", Dias = 31,
+            Ev(new Evento { Id = "demo-entrada", Tipo = "aviso", Nombre = "Entrada", Dias = Dias.LunesAViernes,
                 Hora = "09:00", AudioId = ids[0], Repeticiones = 1 });
-            Ev(new Evento { Id = "demo-recreo", Tipo = "aviso", Nombre = "Recreo", Dias = 31,
+            Ev(new Evento { Id = "demo-recreo", Tipo = "aviso", Nombre = "Recreo", Dias = Dias.LunesAViernes,
                 Hora = "11:30", AudioId = ids[1], Repeticiones = 2, IntervaloSeg = 5 });
 
             // --- Los tres tipos de excepción, con fechas fijas de diciembre.
@@ -138,7 +138,7 @@ public static class Demo
                     Id = "p" + Guid.NewGuid().ToString("N").Substring(0, 8),
                     Tipo = "aviso", Nombre = "Prueba de instalación",
                     Hora = hora, AudioId = idTono, Repeticiones = 3, IntervaloSeg = 3, Orden = 1,
-                    Dias = 127, VigenteDesdeUtc = vigente,
+                    Dias = Dias.Todos, VigenteDesdeUtc = vigente,
                 }],
             });
             return 0;

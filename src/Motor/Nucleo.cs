@@ -64,7 +64,7 @@ namespace GestorAvisos.Motor
                 return false;
             }
 
-            Registro.Info("==== Arranca el motor 1.0.5 en " + Environment.MachineName + " (" + (Environment.UserInteractive ? "consola" : "servicio") + ", usuario " + Environment.UserName + ") ====");
+            Registro.Info("==== Arranca el motor " + AppInfo.Version + " en " + Environment.MachineName + " (" + (Environment.UserInteractive ? "consola" : "servicio") + ", usuario " + Environment.UserName + ") ====");
             Registro.Limpiar(60);
 
             // sonido de prueba: copia siempre la última versión empaquetada

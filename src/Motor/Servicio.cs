@@ -46,7 +46,7 @@ namespace GestorAvisos.Motor
                 catch (Exception e)
                 {
                     Registro.Error("Fallo grave al arrancar el motor; Windows lo reintentará", e);
-                    Registro.VisorEventos("Gestor de Avisos 1.0.5: el motor no ha podido arrancar.\r\n" + e, true);
+                    Registro.VisorEventos("Gestor de Avisos " + AppInfo.Version + ": el motor no ha podido arrancar.\r\n" + e, true);
                     Environment.Exit(1);
                 }
             }) { IsBackground = true, Name = "Arranque" }.Start();
