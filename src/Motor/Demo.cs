@@ -39,7 +39,7 @@ public static class Demo
         if (fin.Date != local.Date) { fin = local.Date.AddHours(23); ini = fin.AddMinutes(50); }
 
         var desde = Historial.Iso(ahoraUtc);
-        int anio = local.Month >= 9 ? local.Year : local.Year;
+        int anio = local.Year;
 
         almacen.Cambiar(d =>
         {

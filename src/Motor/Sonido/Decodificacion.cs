@@ -160,10 +160,9 @@ namespace GestorAvisos.Motor.Sonido
             if (!UsarMediaFoundation || !ruta.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase)) return null;
             try
             {
-                string r = ruta;
                 float[] mf;
                 int rMf;
-                using (var rd = new MediaFoundationReader(r,
+                using (var rd = new MediaFoundationReader(ruta,
                     new MediaFoundationReader.MediaFoundationReaderSettings { RequestFloatOutput = true }))
                 {
                     ISampleProvider sp = rd.ToSampleProvider();

@@ -214,7 +214,7 @@ namespace GestorAvisos.Motor.Sonido
                 if (mezcla != null && salida != null && salida.PlaybackState == PlaybackState.Playing)
                 {
                     lock (mezcla.Cerrojo) { if (mezcla.Aviso != null && !mezcla.AvisoParando) mezcla.AvisoParando = true; }
-                    if (f != null) cerrarLuego.Add(new KeyValuePair<DateTime, IDisposable>(DateTime.UtcNow.AddSeconds(2), (IDisposable)f));
+                    if (f != null) cerrarLuego.Add(new KeyValuePair<DateTime, IDisposable>(DateTime.UtcNow.AddSeconds(2), f));
                 }
                 else
                 {
