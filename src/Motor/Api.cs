@@ -217,8 +217,8 @@ public class Api {
                 Responder(c, ZonaHoraria.Disponibles.ToList()); break;
 
             case "prueba-programada": {
-                string cerco; string err = Demo.ProgramarPrueba(almacen, (int)Json.Num(CuerpoJson(c), "Minutos"), ahora, out cerco);
-                if (err != null) Error(c, 400, err); else Responder(c, new { ok = true, a = cerco });
+                string mensaje; string err = Demo.ProgramarPrueba(almacen, (int)Json.Num(CuerpoJson(c), "Minutos"), ahora, out mensaje);
+                if (err != null) Error(c, 400, err); else Responder(c, new { ok = true, a = mensaje });
                 break;
             }
             default: Error(c, 404, "Ruta desconocida."); break;
@@ -378,8 +378,8 @@ public class Api {
                 Evento viejo = d.Eventos.FirstOrDefault(o => o.Id == e.Id);
                 if (viejo == null) throw new InvalidDataException("Ese evento ya no existe (¿lo ha borrado otra persona?).");
                 // Si cambia la hora, días o tipo, el cambio aplica a partir de ahora.
-                bool cuando = viejo.Hora != e.Hora || viejo.Dias != e.Dias || viejo.Tipo != e.Tipo;
-                e.Orden = viejo.Orden; e.VigenteDesdeUtc = cuando ? Iso(ahora) : viejo.VigenteDesdeUtc;
+                bool cambia = viejo.Hora != e.Hora || viejo.Dias != e.Dias || viejo.Tipo != e.Tipo;
+                e.Orden = viejo.Orden; e.VigenteDesdeUtc = cambia ? Iso(ahora) : viejo.VigenteDesdeUtc;
                 d.Eventos[d.Eventos.IndexOf(viejo)] = e; return e;
             });
             Registro.Info((nuevo ? "Evento creado: " : "Evento modificado: ") + Textos.Resumen(g, NombreAudio(actual, g.AudioId), null));

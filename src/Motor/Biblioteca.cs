@@ -94,15 +94,15 @@ namespace GestorAvisos.Motor {
         new Dictionary<string, KeyValuePair<string, string>>();
       int danados = 0;
       foreach (Audio a in d.Audios) {
-        string dir = System.IO.Path.Combine(Rutas.Audios, a.Archivo ?? "");
+        string ruta = System.IO.Path.Combine(Rutas.Audios, a.Archivo ?? "");
         string estado = "ok", motivo = "";
-        if (!System.IO.File.Exists(dir)) { estado = "danado"; motivo = "Falta el fichero en la biblioteca."; }
+        if (!System.IO.File.Exists(ruta)) { estado = "danado"; motivo = "Falta el fichero en la biblioteca."; }
         else {
-          long tam = new System.IO.FileInfo(dir).Length;
+          long tam = new System.IO.FileInfo(ruta).Length;
           if (a.Bytes > 0 && tam != a.Bytes) {
             // El tamaño cambia ante cualquier reescritura; sólo marcar si
             // tampoco se puede decodificar (fichero realmente dañado).
-            try { Sonido.AnalizadorMp3.DuracionMs(dir); } catch (Exception ex) { estado = "danado"; motivo = ex.Message; }
+            try { Sonido.AnalizadorMp3.DuracionMs(ruta); } catch (Exception ex) { estado = "danado"; motivo = ex.Message; }
           }
         }
         if (estado != "ok") danados++;

@@ -239,10 +239,10 @@ public class Ejecutor
         {
             // El evento puede editarse mientras suena: se busca la ocurrencia por clave y,
             // si ya no está, la de ese mismo evento que cubre este momento, para actualizar el fin.
-            var ahora = plan.Ocurrencias.FirstOrDefault(o => o.Clave == musicaClave)
+            var actual = plan.Ocurrencias.FirstOrDefault(o => o.Clave == musicaClave)
                      ?? plan.Ocurrencias.FirstOrDefault(o => o.Tipo == "franja" && o.EventoId == musica.EventoId
                                                              && o.InicioUtc <= ahoraUtc && ahoraUtc < o.FinUtc);
-            if (ahora != null) musicaFinUtc = ahora.FinUtc;
+            if (actual != null) musicaFinUtc = actual.FinUtc;
 
             var err = audio.ErrorMusica;
             if (err != null)

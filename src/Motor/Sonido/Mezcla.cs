@@ -48,9 +48,9 @@ namespace GestorAvisos.Motor.Sonido
             // count is in output samples; it is turned into whole frames and then into input
             // samples. For example, count 1000 with 2 out and 6 in reads 500 frames, or 3000 input
             // samples.
-            int muestrasLog = count / salida * entrada;
-            if (tmp.Length < muestrasLog) tmp = new float[muestrasLog];
-            int leidas = src.Read(tmp, 0, muestrasLog) / entrada;
+            int muestrasEntrada = count / salida * entrada;
+            if (tmp.Length < muestrasEntrada) tmp = new float[muestrasEntrada];
+            int leidas = src.Read(tmp, 0, muestrasEntrada) / entrada;
             for (int i = 0; i < leidas; i++)
             {
                 for (int c = 0; c < salida; c++)
