@@ -375,7 +375,7 @@ public class Ejecutor
             historial.Reclamar(fila);
             // Al frente: lo pedido ahora no espera detrás de un bloque de avisos.
             cola.AddFirst(new EnCola { Fila = fila, Archivo = archivo, AudioNombre = nombre,
-                Repeticiones = Math.Max(1, Math.Min(20, reps)), IntervaloSeg = 2, Manual = true });
+                Repeticiones = fila.Repeticiones, IntervaloSeg = 2, Manual = true });
             return null;
         }
     }
